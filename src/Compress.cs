@@ -77,6 +77,7 @@ namespace LinearProjector
 			} catch(Exception)
 			{
 			}
+			TotalBytes = (int)totalbytes;
 			br.Close();
 			fin.Close();
 		}
@@ -203,8 +204,8 @@ namespace LinearProjector
 			FileStream fout = new FileStream(outfile, FileMode.Create, FileAccess.Write);
 			BinaryWriter bw = new BinaryWriter(fout);
 
-			// The first 8 bytes are kept for the bit count and byte count, written once encoding
-			// ends; the 256 frequencies follow them.
+			// The first 8 bytes are kept for the code byte count and input byte count, written once
+			// encoding ends; the 256 frequencies follow them.
 			uint currentpos = 8;
 			bw.Seek((int)currentpos, SeekOrigin.Begin);
 			for (int i=0; i<256; i++)
@@ -251,10 +252,12 @@ namespace LinearProjector
 			} catch(Exception)
 			{
 			}
+			// Flushes a final byte with fewer than 8 bits; the byte count covers it.
+			if (outbits!=1)
+				bw.Write((byte)outbyte);
 
 			bw.Seek(0, SeekOrigin.Begin);
-			// Stored in whole bytes; a final byte with fewer than 8 bits is never flushed.
-			bw.Write((uint)totalbits2/8);
+			bw.Write((uint)(totalbits2+7)/8);
 			bw.Write((uint)totalbytes);
 			
 			bw.Seek(0, SeekOrigin.End);
@@ -263,7 +266,7 @@ namespace LinearProjector
 			fout.Close();
 			br.Close();
 			fin.Close();
-			return (totalbits2/8);
+			return ((totalbits2+7)/8);
 		}
 
 		uint Explode()
@@ -297,11 +300,13 @@ namespace LinearProjector
 			byte val, parsebyte;
 			byte returnval = 0;
 			try {
-				while (true)
+				while (totalbits2<totalbytes)
 				{
 					parsebyte = br.ReadByte();
 					val = 8;
-					while (val!=0){
+					// Stops at the header's byte count, so the padding bits of the last byte
+					// decode into nothing.
+					while ((val!=0) && (totalbits2<totalbytes)){
 						if (TraverseTree(ref parsebyte, ref val, ref returnval))
 						{
 							bw.Write(returnval);
@@ -312,8 +317,7 @@ namespace LinearProjector
 			}catch(Exception)
 			{
 			}
-			// Pads with zeros up to the byte count from the header, which replaces bytes lost from
-			// the unflushed final partial byte.
+			// Pads with zeros up to the byte count from the header when the code bytes run out early.
 			for (uint i=totalbits2; i<totalbytes; i++)
 			{
 				bw.Write((byte)0);
