@@ -219,16 +219,16 @@ namespace LinearProjector
 			}
 			FileStream uncom = new FileStream(uncompressed, FileMode.Create);
 			BinaryWriter wr = new BinaryWriter(uncom);
-			// Reads the compressed bit count word and then steps back, so the copy starts at the
-			// block's own header.
-			uint size2 = rd.ReadUInt32();
+			// Reads the block's code byte count word and then steps back, so the copy takes the
+			// block's 8-byte header, its 256 frequencies and the code bytes.
+			long size2 = (long)rd.ReadUInt32() + 8 + 256*4;
 			decom.Position-=4;
 			// Rejects a declared length longer than the rest of the file before copying.
 			if (size2 > decom.Length - decom.Position)
 			{
 				throw new EndOfStreamException();
 			}
-			for (uint i=0; i<size2; i++)
+			for (long i=0; i<size2; i++)
 			{
 				byte val = rd.ReadByte();
 				wr.Write(val);
