@@ -226,6 +226,8 @@ namespace LinearProjector
 			// Rejects a declared length longer than the rest of the file before copying.
 			if (size2 > decom.Length - decom.Position)
 			{
+				wr.Close();
+				rd.Close();
 				throw new EndOfStreamException();
 			}
 			for (long i=0; i<size2; i++)
@@ -304,9 +306,12 @@ namespace LinearProjector
 			string compressed = FileName+'c';
 			try {
 				ProjectionImage.Save(uncompressed, ImageFormat.Bmp);
-			} catch(Exception)	// Image Data was created from a stream
-									// so it will not have a Image.Save()
+			} catch(Exception)	// The side file would be missing or stale, so the
+									// half-written projection is removed and the error passed on
 			{
+				wr.Close();
+				File.Delete(FileName);
+				throw;
 			}
 			Compress test = new Compress(uncompressed, compressed);
 			test.DoCompress();

@@ -48,6 +48,15 @@ namespace LinearProjector.Tests
 		}
 
 		[Fact]
+		public void ImageThatCannotBeSavedFailsTheSaveAndLeavesNoFile()
+		{
+			string path = Saved("a.lpf", 1);
+			Projection p = ProjectionTests.Calibrated(1);
+			Assert.ThrowsAny<Exception>(() => p.Save(path, 1));
+			Assert.False(File.Exists(path));
+		}
+
+		[Fact]
 		public void FileCutShortInsideTheImageIsRejected()
 		{
 			string path = Saved("cut.lpf", 1);
