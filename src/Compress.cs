@@ -17,7 +17,7 @@ namespace LinearProjector
 			right=null;
 			parent=null;
 			leaf=false;
-			val=(byte)40;
+			val=40;
 			frequency=0;
 		}
 	}
@@ -37,7 +37,7 @@ namespace LinearProjector
 		private byte	[,]   ValFlag	= new byte[200,200]; //0 Blank, 1 Leaf, 2 Tree
 		private	Node	ThisNode;
 		private byte	ThisBit;
-		private	byte	mask = (byte)1;
+		private	byte	mask = 1;
 
 		public Compress(String inf, String outf)
 		{
@@ -114,10 +114,6 @@ namespace LinearProjector
 				uint mfval2=0;
 				uint mfindex1=0;
 				uint mfindex2=0;
-				mfval1 = 0;
-				mfval2 = 0;
-				mfindex1 = 0;
-				mfindex2 = 0;
 				for (zz=0; zz<512; zz++)
 				{
 					if (NodeSelectFlag[zz]==true)
@@ -210,41 +206,40 @@ namespace LinearProjector
 			bw.Seek((int)currentpos, SeekOrigin.Begin);
 			for (int i=0; i<256; i++)
 			{
-				bw.Write((uint)Frequency[i]);
+				bw.Write(Frequency[i]);
 				currentpos+=4;
 			}
 
-			byte outmask= (byte)1;
-			byte outbits= (byte)1;
+			byte outmask= 1;
+			byte outbits= 1;
 			byte outbyte= 0;
 			try {
 				while (true)
 				{
 					data = br.ReadByte();
 					totalbytes++;
-					outmask = (byte)1;
 					numbits = GetCode(ref data, ref code);
-					totalbits2 = (uint)totalbits2+(uint)numbits;
-					outmask = (byte)1;
+					totalbits2 += numbits;
+					outmask = 1;
 					for (short i=0; i<numbits; i++)
 					{
 						// Code bits are packed least significant bit first, in the same order
 						// TraverseTree reads them.
-						if ((code[(uint)i/8] & outmask) > 0)
+						if ((code[i/8] & outmask) > 0)
 						{
-							outbyte = (byte)(outbyte | (byte)outbits);
+							outbyte = (byte)(outbyte | outbits);
 						}
 						if (outbits == 128)
-							outbits = (byte)1;
+							outbits = 1;
 						else
 							outbits = (byte)(outbits<<1);
 						if (outmask == 128)
-							outmask = (byte)1;
+							outmask = 1;
 						else
 							outmask = (byte)(outmask<<1);
 						if (outbits==1)
 						{
-							bw.Write((byte)outbyte);
+							bw.Write(outbyte);
 							outbyte=0;
 						}
 					}
@@ -254,11 +249,11 @@ namespace LinearProjector
 			}
 			// Flushes a final byte with fewer than 8 bits; the byte count covers it.
 			if (outbits!=1)
-				bw.Write((byte)outbyte);
+				bw.Write(outbyte);
 
 			bw.Seek(0, SeekOrigin.Begin);
-			bw.Write((uint)(totalbits2+7)/8);
-			bw.Write((uint)totalbytes);
+			bw.Write((totalbits2+7)/8);
+			bw.Write(totalbytes);
 			
 			bw.Seek(0, SeekOrigin.End);
 
@@ -271,7 +266,7 @@ namespace LinearProjector
 
 		uint Explode()
 		{
-			uint totalbits2 = 0;
+			uint byteswritten = 0;
 			uint totalbytes;
 
 			FileStream fin = new FileStream(infile,FileMode.Open,FileAccess.Read);
@@ -279,7 +274,7 @@ namespace LinearProjector
 			FileStream fout = new FileStream(outfile,FileMode.Create,FileAccess.Write);
 			BinaryWriter bw = new BinaryWriter(fout);
 
-			br.ReadUInt32();  // throw away totalbits2.
+			br.ReadUInt32();  // throw away the code byte count.
 			totalbytes = br.ReadUInt32();
 			// Every byte is coded with at least one bit, so the decoded size
 			// cannot exceed eight bytes per byte of input.
@@ -300,17 +295,17 @@ namespace LinearProjector
 			byte val, parsebyte;
 			byte returnval = 0;
 			try {
-				while (totalbits2<totalbytes)
+				while (byteswritten<totalbytes)
 				{
 					parsebyte = br.ReadByte();
 					val = 8;
 					// Stops at the header's byte count, so the padding bits of the last byte
 					// decode into nothing.
-					while ((val!=0) && (totalbits2<totalbytes)){
+					while ((val!=0) && (byteswritten<totalbytes)){
 						if (TraverseTree(ref parsebyte, ref val, ref returnval))
 						{
 							bw.Write(returnval);
-							totalbits2++;
+							byteswritten++;
 						}
 					}
 				}
@@ -318,7 +313,7 @@ namespace LinearProjector
 			{
 			}
 			// Pads with zeros up to the byte count from the header when the code bytes run out early.
-			for (uint i=totalbits2; i<totalbytes; i++)
+			for (uint i=byteswritten; i<totalbytes; i++)
 			{
 				bw.Write((byte)0);
 			}
@@ -327,7 +322,7 @@ namespace LinearProjector
 			bw.Close();
 			fout.Close();
 
-			return (totalbits2);
+			return (byteswritten);
 		}
 
 		private void DumpTreeToArray()
@@ -452,7 +447,7 @@ namespace LinearProjector
 
 				numbits++;
 				if (parent.right == currentnode)
-					ts[currentbyte] = (byte) (ts[(uint)currentbyte]| (byte)inmask);
+					ts[currentbyte] = (byte) (ts[currentbyte]| inmask);
 
 				inmask = (byte) (inmask<<1);
 				if (inmask==0) inmask = 1;
@@ -463,17 +458,17 @@ namespace LinearProjector
 
 			// Steps back to the last bit written, moving to the previous byte when the step
 			// crosses a byte boundary.
-			inmask = (byte) ((uint)inmask >> 1);
+			inmask = (byte) (inmask >> 1);
 				if (inmask==0){
 					currentbyte--;
-				 inmask = (byte)128;// shift right 
+				 inmask = 128;// shift right 
 				};
 
 			for (byte i=0; i<numbits; i++)
 			{
 				if ((ts[currentbyte] & inmask) > 0)
 				{
-					code[currentoutbyte] = (byte)(code[currentoutbyte] | (byte)outmask);
+					code[currentoutbyte] = (byte)(code[currentoutbyte] | outmask);
 				}
 
 				outmask = (byte) (outmask<<1);
@@ -481,10 +476,10 @@ namespace LinearProjector
 					currentoutbyte++;
 					outmask = 1;
 				}
-				inmask = (byte) ((uint)inmask >> 1);
+				inmask = (byte) (inmask >> 1);
 				if (inmask==0){
 					currentbyte--;
-					inmask = (byte)128;// shift right 
+					inmask = 128;// shift right 
 				};
 			}
 			return (numbits); 
