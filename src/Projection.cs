@@ -212,13 +212,13 @@ namespace LinearProjector
 
 			// The compressed part is first copied to a side file with the suffix 'c', then
 			// expanded to the suffix 'b'.
-			string uncompressed = FileName+'c';
-			if (File.Exists(uncompressed))
+			string compressed = FileName+'c';
+			if (File.Exists(compressed))
 			{
-				File.Delete(uncompressed);
+				File.Delete(compressed);
 			}
-			FileStream uncom = new FileStream(uncompressed, FileMode.Create);
-			BinaryWriter wr = new BinaryWriter(uncom);
+			FileStream copy = new FileStream(compressed, FileMode.Create);
+			BinaryWriter wr = new BinaryWriter(copy);
 			// Reads the block's code byte count word and then steps back, so the copy takes the
 			// block's 8-byte header, its 256 frequencies and the code bytes.
 			long size2 = (long)rd.ReadUInt32() + 8 + 256*4;
@@ -236,20 +236,20 @@ namespace LinearProjector
 				wr.Write(val);
 			}
 			wr.Close();
-			uncom.Close();
-			String unexploded = FileName+'b';
-			if (File.Exists(unexploded))
+			copy.Close();
+			string uncompressed = FileName+'b';
+			if (File.Exists(uncompressed))
 			{
-				File.Delete(unexploded);
+				File.Delete(uncompressed);
 			}
-			Compress comp = new Compress(uncompressed, unexploded);
+			Compress comp = new Compress(compressed, uncompressed);
 			comp.DoExplode();
 			string final = FileName+"b2";
 			// The image is loaded from a copy because Image.FromFile keeps its file locked while
 			// the image exists.
-			File.Copy(unexploded, final, true);
+			File.Copy(uncompressed, final, true);
 			ProjectionImage = Image.FromFile(final);
-			File.Delete(unexploded);
+			File.Delete(uncompressed);
 			rd.Close();
 			decom.Close();
 			return 0;
@@ -313,8 +313,8 @@ namespace LinearProjector
 				File.Delete(FileName);
 				throw;
 			}
-			Compress test = new Compress(uncompressed, compressed);
-			test.DoCompress();
+			Compress compressor = new Compress(uncompressed, compressed);
+			compressor.DoCompress();
 			FileStream fstream = new FileStream(compressed, FileMode.Open);
 			BinaryReader br = new BinaryReader(fstream);
 			byte val;
